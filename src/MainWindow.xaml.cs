@@ -38,7 +38,7 @@ namespace MelraVik
             InitializeAsync().Ensure();
         }
 
-        private Task<bool> LaunchUriAsync(Uri uri)
+        internal Task<bool> LaunchUriAsync(Uri uri)
         {
             var options = new LauncherOptions();
             var task = Launcher.LaunchUriAsync(uri, options).AsTask();

@@ -129,10 +129,10 @@ namespace MelraVik.Helpers
             // Create AppInstallOptions object
             var appInstallOptions = new AppInstallOptions();
             // Only the toast mode and the target volume are taken from the caller's options.
-            appInstallOptions.CompletedInstallToastNotificationMode = installOptions.CompletedInstallToastNotificationMode;
+            appInstallOptions.CompletedInstallToastNotificationMode = (AppInstallationToastNotificationMode)installOptions.CompletedInstallToastNotificationMode;
 
             // Handle volume, set to OS volume if no target volume is given
-            string targetVolume = installOptions.TargetVolume ?? PackageManagerHelper.GetOsVolume();
+            var targetVolume = installOptions.TargetVolume ?? PackageManagerHelper.GetOsVolume();
             appInstallOptions.TargetVolume = targetVolume;
 
             // This stays null if every attempt throws.

@@ -4,7 +4,6 @@ using System.Diagnostics;
 using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
-using Windows.ApplicationModel.Core;
 using Windows.ApplicationModel.Store.Preview.InstallControl;
 using Windows.Foundation;
 using MelraVik.Interfaces;

@@ -17,7 +17,7 @@ namespace MelraVik.Helpers
             // Task.Exception is an AggregateException here because the continuation runs only on
             // faults.
             var exception = task.Exception.Normalize();
-            TelemetryManager.Instance.LogException(new ExceptionFormatter(failFast ? ExceptionType.Fatal : ExceptionType.NonFatal, exception));
+            TelemetryManager.Instance.LogException(new ExceptionFormatter(failFast ? ExceptionType.FatalTaskException : ExceptionType.ObservedTaskException, exception));
             if (failFast)
                 Environment.FailFast(exception.Message, exception);
         }

@@ -260,7 +260,7 @@ namespace MelraVik.Helpers
                 }
                 else
                 {
-                    var data = new { PartA_PrivTags = PartA_PrivTags.ProductAndServiceUsage, CorrelationVector, action = action.ToString() };
+                    var data = new { PartA_PrivTags = TelemetryEventSource.PartA_PrivTags.ProductAndServiceUsage, CorrelationVector, action = action.ToString() };
                     _coreEventsource.Write("UserAction", new EventSourceOptions
                     {
                         Keywords = _criticalKeyword,

@@ -239,7 +239,7 @@ namespace MelraVik.Pages
 
                 if (_isPaused != isPausedNew)
                 {
-                    TelemetryManager.Instance.LogUserAction(isPausedNew ? UserAction.DataProgressReached100 : UserAction.UnmeteredResumed);
+                    TelemetryManager.Instance.LogUserAction(isPausedNew ? UserAction.PauseInstall : UserAction.ResumeInstall);
 
                     _isPaused = isPausedNew;
                     ResumeButton.Visibility = isPausedNew ? Visibility.Visible : Visibility.Collapsed;

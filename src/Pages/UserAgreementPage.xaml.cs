@@ -92,7 +92,7 @@ namespace MelraVik.Pages
 
             Loaded += (sender, e) =>
             {
-                _window.SetInitialPageFocus(BackButton, UserAgreementTextBlock, isDefault: true);
+                _window.SetInitialPageFocus(BackButton, UserAgreementTextBlock, keepFocusable: true);
 
                 // Make sure that the scroll position is at the top after all events/refreshes settle.
                 Application.Current?.Dispatcher.Invoke(UserAgreementTextBlock.ScrollToHome, System.Windows.Threading.DispatcherPriority.ApplicationIdle);

@@ -9,26 +9,29 @@ using MelraVik.Helpers;
 namespace MelraVik.Pages
 {
     /// <summary>
-    /// Interaction logic for OSUpdateSuccessPage.xaml
+    /// Interaction logic for AgreementAcceptancePage.xaml
     /// </summary>
-    public partial class OSUpdateSuccessPage : Page
+    public partial class AgreementAcceptancePage : Page
     {
         private MainWindow _window;
         private Task _initializeTask;
         private bool _initialized;
 
-        public OSUpdateSuccessPage(MainWindow window)
+        public AgreementAcceptancePage(MainWindow window, bool isOsUpdateSuccessPage)
         {
             _window = window;
             _window.ChangeImage(Application.Current.Resources["OSUpdateSuccessImage"] as BitmapImage, LocalizationHelper.Instance.GetString("UltimatePassImageNarratorText"));
 
             Loaded += (sender, e) =>
             {
-                _window.SetInitialPageFocus(AgreementCheckbox, OSUpdateSuccessPageTitleText);
+                _window.SetInitialPageFocus(AgreementCheckbox, AgreementAcceptancePageTitleText);
             };
 
             // Must run before UpdateContinueButton, which reads the named controls.
             InitializeComponent();
+
+            // After an OS update the same page greets the user with the update's success.
+            AgreementAcceptancePageTitleText.Tag = isOsUpdateSuccessPage ? "OSUpdateSuccessPageTitleText" : nameof(AgreementAcceptancePageTitleText);
 
             UpdateContinueButton();
 
