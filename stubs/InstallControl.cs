@@ -111,8 +111,7 @@ namespace Windows.ApplicationModel.Store.Preview.InstallControl
             {
                 lock (_items)
                 {
-                    _items.RemoveAll(item => item.GetCurrentStatus().InstallState == AppInstallState.Completed || item.GetCurrentStatus().InstallState == AppInstallState.Canceled);
-                    return _items.ToList();
+                    return _items.Where(item => item.GetCurrentStatus().InstallState != AppInstallState.Completed && item.GetCurrentStatus().InstallState != AppInstallState.Canceled).ToList();
                 }
             }
         }
