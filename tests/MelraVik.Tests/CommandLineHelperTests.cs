@@ -6,7 +6,8 @@ namespace MelraVik.Tests
 {
     public class CommandLineHelperTests : IDisposable
     {
-        private const string Home = "msxbox://home/?ocid=cmmn5wq7m2w";
+        private const string Product = Constants.DeepLinkExtensionProductIdPath + "9NBLGGH4R315";
+        private const string Home = Constants.DeepLinkExtensionHomePath + Constants.DeepLinkExtensionOcidPath;
         private readonly FakeTelemetry _telemetry = new FakeTelemetry();
 
         public CommandLineHelperTests()
@@ -29,14 +30,15 @@ namespace MelraVik.Tests
         }
 
         [Theory]
-        [InlineData("msxbox://game/?productId=9NBLGGH4R315", "msxbox://game/?productId=9NBLGGH4R315&ocid=cmmn5wq7m2w")]
-        [InlineData("msxbox://game/?productId=9NBLGGH4R315_9MV0B5HZVK9Z", Home)]
+        [InlineData(Product, Product + Constants.DeepLinkExtensionParamConnector + Constants.DeepLinkExtensionOcidPath)]
+        [InlineData(Product + "_" + Constants.GamingAppProductId, Home)]
         [InlineData(null, Home)]
-        public void DeepLinkWithOneProductOpensThatProductElseHome(string deepLink, string expected)
+        public void DeepLinkWithOneProductOpensThatProductElseHome(string linkPath, string expectedPath)
         {
+            string deepLink = linkPath == null ? null : Constants.AppLaunchProtocol + linkPath;
             CommandLineHelper.ExtractDeepLinkContext(deepLink == null ? new[] { "MelraVik.exe" } : new[] { "MelraVik.exe", deepLink });
 
-            Assert.Equal(expected, CommandLineHelper.GarrisonAppCommandLine);
+            Assert.Equal(Constants.AppLaunchProtocol + expectedPath, CommandLineHelper.GarrisonAppCommandLine);
             Assert.Equal(deepLink != null, _telemetry.Events.Exists(e => e.StartsWith("Deeplink:" + deepLink)));
             Assert.Empty(_telemetry.Exceptions);
         }
@@ -44,9 +46,9 @@ namespace MelraVik.Tests
         [Fact]
         public void ProductIdOfTheWrongLengthIsAnInvalidDeepLink()
         {
-            CommandLineHelper.ExtractDeepLinkContext(new[] { "MelraVik.exe", "msxbox://game/?productId=9NBLGG" });
+            CommandLineHelper.ExtractDeepLinkContext(new[] { "MelraVik.exe", Constants.AppLaunchProtocol + Constants.DeepLinkExtensionProductIdPath + "9NBLGG" });
 
-            Assert.Equal(Home, CommandLineHelper.GarrisonAppCommandLine);
+            Assert.Equal(Constants.AppLaunchProtocol + Home, CommandLineHelper.GarrisonAppCommandLine);
             Assert.Equal("InvalidDeeplink", Assert.Single(_telemetry.Exceptions).ExceptionTypeName);
         }
     }
