@@ -107,7 +107,9 @@ namespace MelraVik.Helpers
                     RegistryKey.OpenBaseKey(Microsoft.Win32.RegistryHive.LocalMachine, Microsoft.Win32.RegistryView.Registry64))
                 {
                     RegistryKey regKey32 = localKey32.OpenSubKey(keyLocation);
-                    RegistryKey regKey64 = localKey64.OpenSubKey(keyLocation);
+                    // The 64-bit view is opened only when the 32-bit one lacks the key, so no
+                    // handle is left undisposed.
+                    RegistryKey regKey64 = regKey32 == null ? localKey64.OpenSubKey(keyLocation) : null;
 
                     return regKey32 ?? regKey64;
                 }
@@ -122,9 +124,9 @@ namespace MelraVik.Helpers
         {
             using (RegistryKey registryKey = Registry.CurrentUser.OpenSubKey(_runOnStartRegistryKeyLocation, true))
             {
-                // Example result: "<exe path> -cv <cv> -startpage Foo -osupdate" when both options
-                // are given.
-                var exeLoc = Assembly.GetExecutingAssembly().Location + " -cv " + TelemetryManager.Instance.CorrelationVector;
+                // Example result: "\"<exe path>\" -cv <cv> -startpage Foo -osupdate" when both
+                // options are given. The path is quoted, since it may contain spaces.
+                var exeLoc = "\"" + Assembly.GetExecutingAssembly().Location + "\" -cv " + TelemetryManager.Instance.CorrelationVector;
 
                 if (startPage != null)
                 {

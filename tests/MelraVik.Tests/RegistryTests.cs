@@ -35,7 +35,8 @@ namespace MelraVik.Tests
             RegKeyManager.AddStartupRegKey(PageType.AppInstall, true);
             using (var key = Registry.CurrentUser.OpenSubKey(RunKey))
             {
-                Assert.EndsWith(" -cv abc.1 -startpage AppInstall -osupdate", (string)key.GetValue("GarrisonAppInstaller"));
+                // The path is quoted, so a folder name with a space cannot start another program.
+                Assert.Equal("\"" + typeof(RegKeyManager).Assembly.Location + "\" -cv abc.1 -startpage AppInstall -osupdate", (string)key.GetValue("GarrisonAppInstaller"));
             }
 
             RegKeyManager.RemoveStartupRegKey(e => throw e);
