@@ -345,11 +345,10 @@ namespace MelraVik.Helpers
                             break;
 
                         case AppInstallState.Canceled:
-                            // A cancel asked for through CancelInstall only clears the flag; the
-                            // item stays current.
+                            // A cancel asked for through CancelInstall is ignored, however often its
+                            // status is seen; the flag stays set until the next attempt begins.
                             if (_canceled)
                             {
-                                _canceled = false;
                                 return;
                             }
 

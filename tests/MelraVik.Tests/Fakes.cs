@@ -77,7 +77,7 @@ namespace MelraVik.Tests
         public IAppInstallStatus GetCurrentStatus() => Status;
         public void Restart() { Restarts++; Raise(); }
 
-        private void Raise()
+        public void Raise()
         {
             if (Status.InstallState == (int)AppInstallState.Completed)
             {

@@ -113,6 +113,22 @@ namespace MelraVik.Tests
         }
 
         [Fact]
+        public async Task CancelledInstallStaysCancelledWhenItsStatusIsSeenAgain()
+        {
+            FakeItem item = null;
+            _store.CreateItem = productId => item = new FakeItem(productId, new FakeStatus { InstallState = (int)AppInstallState.Downloading });
+            Assert.Equal("progress", await RunAsync(a => "progress"));
+
+            InstallManager.Instance.CancelInstall();
+            item.Status.InstallState = (int)AppInstallState.Canceled;
+            item.Raise();
+            // The watchdog's tick or a repeated event reports the same cancel again.
+            item.Raise();
+
+            Assert.DoesNotContain(_telemetry.Events, e => e.StartsWith("Canceled:"));
+        }
+
+        [Fact]
         public async Task ProgressCountsFinishedProductsAndTheCurrentOne()
         {
             _store.CreateItem = productId => productId == Constants.GamingAppProductId
