@@ -145,12 +145,12 @@ namespace MelraVik.Helpers
                 }
                 else
                 {
-                    // The service tool sets a manual start; a nonzero exit code becomes a
-                    // Win32Exception.
+                    // The service tool sets a manual start (it needs the space after "start=");
+                    // a nonzero exit code becomes a Win32Exception.
                     var psi = new ProcessStartInfo
                     {
                         FileName = "sc.exe",
-                        Arguments = "config " + Name + " start=demand",
+                        Arguments = "config " + Name + " start= demand",
                     };
 
                     using (var process = Process.Start(psi))
