@@ -39,6 +39,10 @@ namespace MelraVik.Pages
         /// </summary>
         private Timer _timeoutTimer =  new Timer(180 * 1000); // 3 minutes to keep user from seeing this exact UI in unpredictable scenarios
         private Timer _pollTimer = new Timer(3 * 1000); // 3 seconds
+        /// <summary>
+        /// Set to 1 by the first of Cancel, poll and timeout to finish the run.
+        /// </summary>
+        private int _finished = 0;
 
         /// <summary>
         /// Run appraiser.
@@ -56,7 +60,18 @@ namespace MelraVik.Pages
                 _appraiserLastRunEndTimestamp = RegKeyManager.GetAppraiserLastRunEndTimestamp();
                 // Started only once the page has loaded, so the baseline above is always read
                 // before the task can finish and write a new timestamp.
-                Process.Start(_compatibilityCheckerTaskStartInfo);
+                try
+                {
+                    Process.Start(_compatibilityCheckerTaskStartInfo);
+                }
+                catch (Exception ex)
+                {
+                    // A declined elevation prompt, or any failure to start the task, ends the run
+                    // as Cancel does.
+                    TelemetryManager.Instance.LogException(new ExceptionFormatter(ex));
+                    FinishAppraiserRun(CancelButton, null);
+                    return;
+                }
 
                 // Setup polling and timeout timers to monitor status of task.
                 _pollTimer.Elapsed += CheckCompatibilityTaskStatus;
@@ -90,11 +105,18 @@ namespace MelraVik.Pages
         /// </summary>
         private void FinishAppraiserRun(object sender, EventArgs e)
         {
+            // The timers fire on different pool threads and may come together with Cancel; only
+            // the first of them finishes the run.
+            if (System.Threading.Interlocked.Exchange(ref _finished, 1) != 0)
+            {
+                return;
+            }
+
             // Done with the timer.
             if (_timeoutTimer != null)
             {
-                // Both timers are stopped, unhooked and disposed first, so a later poll or timeout
-                // cannot finish the run a second time.
+                // Both timers are stopped, unhooked and disposed first, so no later poll or
+                // timeout fires.
                 _timeoutTimer.Stop();
                 _timeoutTimer.Elapsed -= FinishAppraiserRun;
                 _timeoutTimer.Dispose();
