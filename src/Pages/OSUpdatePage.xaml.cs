@@ -72,6 +72,12 @@ namespace MelraVik.Pages
                         while (copiedBytes < fileSize)
                         {
                             int bytesRead = await inputStream.ReadAsync(buffer, 0, buffer.Length).ConfigureAwait(false);
+                            // A body that ends before the announced size is a failed download.
+                            if (bytesRead == 0)
+                            {
+                                throw new EndOfStreamException();
+                            }
+
                             await fileStream.WriteAsync(buffer, 0, bytesRead).ConfigureAwait(false);
 
                             copiedBytes += bytesRead;
