@@ -133,9 +133,8 @@ namespace MelraVik.Helpers
         {
             try
             {
-                // GetCommandLineArgs puts the program path first. So this is true when at least
-                // one argument follows, whichever argument it is.
-                bool checkOSUpdate = (Environment.GetCommandLineArgs()?.Count() ?? 0) > 1;
+                // True only when the installer was started with the OS update flag.
+                bool checkOSUpdate = CommandLineHelper.IsArgPresent(Constants.OsUpdateCommandLineArgIndicator);
                 if(CheckWinExtSupport())
                 {
                     var data = new { PartA_PrivTags = TelemetryEventSource.PartA_PrivTags.ProductAndServicePerformance, PartA_PrivacyProduct = TelemetryEventSource.PartA_PrivacyProduct.Telvivia, PartA_PrivacyDataCategory = TelemetryEventSource.PartA_PrivacyDataCategory.ClientDiagnosticData, CorrelationVector, totalTimeInMilliseconds, garrisonInstallTime, grtsInstallTime, osUpdate = checkOSUpdate.ToString() };
@@ -336,8 +335,10 @@ namespace MelraVik.Helpers
         /// </summary>
         public bool CheckWinExtSupport()
         {
-            var regKey = Microsoft.Win32.Registry.LocalMachine.OpenSubKey(@"SOFTWARE\Microsoft\WindowsRuntime\ActivatableClassId\Windows.Internal.System.Profile.RegionPolicyEvaluator");
-            return (regKey != null);
+            using (var regKey = Microsoft.Win32.Registry.LocalMachine.OpenSubKey(@"SOFTWARE\Microsoft\WindowsRuntime\ActivatableClassId\Windows.Internal.System.Profile.RegionPolicyEvaluator"))
+            {
+                return (regKey != null);
+            }
         }
     }
 }
