@@ -185,7 +185,7 @@ namespace MelraVik.Helpers
             {
                 // i is the index of the attempt that broke out of the loop, or 4 when every
                 // attempt threw.
-                if (i > 1)
+                if (i > 0)
                 {
                     throw new Exception("Install Agent did not start requested install after retrying");
                 }
