@@ -1,5 +1,4 @@
 using System;
-using System.Linq;
 using System.Diagnostics.Tracing;
 using MelraVik.Interfaces;
 using Microsoft.Win32;
