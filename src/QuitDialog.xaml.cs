@@ -15,7 +15,7 @@ namespace MelraVik
             public string Text { get; set; }
             public string ConfirmationText { get; set; }
             public string CancelText { get; set; }
-            public Action ConfimationAction { get; set; }
+            public Action ConfirmationAction { get; set; }
             public Action CancelAction { get; set; }
         }
 
@@ -44,7 +44,7 @@ namespace MelraVik
         {
             // The dialog closes before the action runs, since the action may shut the app down.
             DialogResult = true;
-            _options.ConfimationAction?.Invoke();
+            _options.ConfirmationAction?.Invoke();
         }
 
         private void CancelButton_Click(object sender, RoutedEventArgs e)

@@ -11,7 +11,7 @@ namespace MelraVik.Helpers
         /// </summary>
         public const ulong MinVersionNumber = (10UL << 48) | (0 << 32) | (18362 << 16) | (0);
 
-        public static bool IsCompatibleDeviceVerion(ulong deviceVersion) { return deviceVersion >= MinVersionNumber; }
+        public static bool IsCompatibleDeviceVersion(ulong deviceVersion) { return deviceVersion >= MinVersionNumber; }
 
         public static ulong VersionNumber {
             get {

@@ -17,7 +17,7 @@ namespace MelraVik.Helpers
                 return (PageType)Enum.Parse(typeof(PageType), startPage);
             }
 
-            if (!DeviceVersionHelper.IsCompatibleDeviceVerion(deviceVersion))
+            if (!DeviceVersionHelper.IsCompatibleDeviceVersion(deviceVersion))
             {
                 return isOsUpdateCompatible ? PageType.OSUpdateRequest : PageType.AppraiserRun;
             }

@@ -105,10 +105,10 @@ namespace MelraVik.Helpers
                         t =>
                         {
                             Exception error = t.Exception.Normalize();
-                            var error_timeout = error as TimeoutException;
-                            if (error_timeout != null)
+                            var timeoutError = error as TimeoutException;
+                            if (timeoutError != null)
                             {
-                                Environment.FailFast("Timed out creating AppInstallManager", error_timeout);
+                                Environment.FailFast("Timed out creating AppInstallManager", timeoutError);
                             }
                         },
                         TaskContinuationOptions.OnlyOnFaulted);

@@ -17,12 +17,12 @@ namespace MelraVik.Helpers
     {
         /// <summary>
         /// Names are prefix + culture with '-' replaced by '_' + RESOURCE_NAME, e.g.
-        /// "MelraVik.Localization.en_GB.InstallerStrings". RESOURCE_SUFFIX names the
+        /// "MelraVik.Localization.en_GB.InstallerStrings". DEFAULT_RESOURCE_NAME names the
         /// culture-less default.
         /// </summary>
         private const string RESOURCE_PREFIX = "MelraVik.Localization.";
         private const string RESOURCE_NAME = ".InstallerStrings";
-        private const string RESOURCE_SUFFIX = RESOURCE_PREFIX + "InstallerStrings";
+        private const string DEFAULT_RESOURCE_NAME = RESOURCE_PREFIX + "InstallerStrings";
 
         private List<ResourceManager> _resourceManagers = new List<ResourceManager>();
 
@@ -89,7 +89,7 @@ namespace MelraVik.Helpers
                 AddResourceManager(managers, resourceNames, RESOURCE_PREFIX + alternateCulture.Replace('-', '_') + RESOURCE_NAME);
             }
 
-            AddResourceManager(managers, resourceNames, RESOURCE_SUFFIX);
+            AddResourceManager(managers, resourceNames, DEFAULT_RESOURCE_NAME);
 
             return managers;
         }

@@ -192,23 +192,23 @@ namespace MelraVik.Helpers
         {
             var svcs = new List<string>();
             string apiErr = null;
-            int startInfo;
+            int startValue;
             try {
                 foreach (var serviceController in ServiceController.GetServices()) {
                     var serviceName = serviceController.ServiceName;
                     if (ServiceDependencies.Any(s => s.Name.Equals(serviceName, StringComparison.OrdinalIgnoreCase)))
                     {
-                        startInfo = -1;
+                        startValue = -1;
                         try
                         {
                             using (var key = Registry.LocalMachine.OpenSubKey(ServicesRegistryPath + serviceName))
                             {
-                                startInfo = (int)key.GetValue(StartValueName);
+                                startValue = (int)key.GetValue(StartValueName);
                             }
                         }
                         catch { }
 
-                        svcs.Add($"{serviceName}:{serviceController.Status}:{startInfo}");
+                        svcs.Add($"{serviceName}:{serviceController.Status}:{startValue}");
                     }
                     serviceController.Dispose();
                 }

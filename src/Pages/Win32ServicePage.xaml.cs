@@ -132,7 +132,7 @@ namespace MelraVik.Pages
                             Text = LocalizationHelper.Instance.GetString("RestartDialogText"),
                             ConfirmationText = LocalizationHelper.Instance.GetString("RestartNowButtonText"),
                             CancelText = LocalizationHelper.Instance.GetString("RestartLaterButtonText"),
-                            ConfimationAction = () =>
+                            ConfirmationAction = () =>
                             {
                                 TelemetryManager.Instance.LogUserAction(UserAction.RestartNow);
                                 RestartComputer();
