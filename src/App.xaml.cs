@@ -90,7 +90,7 @@ namespace MelraVik
 
             // The correlation vector is only taken when it is non-empty and shorter than 50
             // characters. Otherwise telemetry keeps its own value.
-            string cv = CommandLineHelper.GetArgValue("-cv");
+            string cv = CommandLineHelper.GetArgValue(Constants.CVCommandLineArgIndicator);
 
             // Some of the parameters may be passed by arbitrary user code which is vulnerable to code injection
             // Only expect attacks against this since the risk against it is low due to FDO deployment and telemetry aggregation
@@ -102,7 +102,7 @@ namespace MelraVik
 
             // Services mode shows no UI and takes no mutex. The process exit code tells the caller
             // the result.
-            if (CommandLineHelper.IsArgPresent("-enableservices"))
+            if (CommandLineHelper.IsArgPresent(Constants.EnableServicesCommandLineArgIndicator))
             {
                 TelemetryManager.Instance.LogUserAction(UserAction.EnableWin32ServicesAccepted);
                 // Services are enabled one at a time, in the order returned. The first failure

@@ -56,12 +56,12 @@ namespace MelraVik
             {
                 // When the app is already installed, this window launches it and shuts down
                 // without building any UI.
-                isInstalled = InstallStateHelper.Instance.IsInstalled("9MV0B5HZVK9Z");
+                isInstalled = InstallStateHelper.Instance.IsInstalled(Constants.GamingAppProductId);
             }
             catch (Exception e)
             {
-                // This one HResult means "not installed". Any other error ends initialization.
-                if (e.HResult == -2147023838)
+                // A disabled service counts as "not installed". Any other error ends initialization.
+                if (e.HResult == HResult.ERROR_SERVICE_DISABLED)
                 {
                     isInstalled = false;
                 }
@@ -100,14 +100,14 @@ namespace MelraVik
                     
                     try
                     {
-                        status = InstallStateHelper.Instance.GetStatus("9MV0B5HZVK9Z");
+                        status = InstallStateHelper.Instance.GetStatus(Constants.GamingAppProductId);
                     }
                     catch (Exception e)
                     {
                         TelemetryManager.Instance.LogException(new ExceptionFormatter(e));
                     }
 
-                    TelemetryManager.Instance.LogInstallEvent("FailedToLaunch", "9MV0B5HZVK9Z", 0, 0, status);
+                    TelemetryManager.Instance.LogInstallEvent("FailedToLaunch", Constants.GamingAppProductId, 0, 0, status);
                 }
 
                 // Loaded must be hooked before InitializeComponent so that OnLoaded is not missed.

@@ -54,10 +54,9 @@ namespace MelraVik.Helpers {
             try {
                 _installItem?.Cancel();
             } catch (Exception e) {
-                var hr = (uint)e.HResult;
                 // Only this HResult is swallowed on cancel. Any other failure is logged and
                 // rethrown to the caller.
-                if (hr != 0x8000000B) {
+                if (e.HResult != HResult.E_BOUNDS) {
                     TelemetryManager.Instance.LogException(new ExceptionFormatter(e));
 
                     throw;

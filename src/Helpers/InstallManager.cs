@@ -72,9 +72,9 @@ namespace MelraVik.Helpers
         /// </summary>
         private static readonly Product[] _productsToInstall =
         {
-            new Product("9MV0B5HZVK9Z", true, false),
-            new Product("9WZDNCRD1HKW", false, true),
-            new Product("9MWPM2CQNLHN", false, true)
+            new Product(Constants.GamingAppProductId, true, false),
+            new Product(Constants.XboxIDPProductId, false, true),
+            new Product(Constants.GamingRuntimeServicesProductId, false, true)
         };
 
         private Queue<Product> _productQueue;
@@ -152,7 +152,7 @@ namespace MelraVik.Helpers
                 {
                     // This HResult from the allowance check becomes UnsupportedRegionException.
                     // Any other error is rethrown unchanged.
-                    if (e.HResult == -2145844844)
+                    if (e.HResult == HResult.HTTP_E_STATUS_NOT_FOUND)
                     {
                         throw new UnsupportedRegionException(e);
                     }
@@ -177,7 +177,7 @@ namespace MelraVik.Helpers
 
                     try
                     {
-                        var installItems = await manager.StartProductInstallAsync(productId, string.Empty, "GarrisonAppInstaller", TelemetryManager.Instance.CorrelationVector, installOptions);
+                        var installItems = await manager.StartProductInstallAsync(productId, string.Empty, Constants.InstallerName, TelemetryManager.Instance.CorrelationVector, installOptions);
                         // Only the first returned item is tracked. First() throws on an empty
                         // result, which is logged as NotStarted and then handled as a failure.
                         installItem = installItems.First();
@@ -449,11 +449,11 @@ namespace MelraVik.Helpers
                 {
                     TelemetryManager.Instance.LogInstallTime(productId, elapsedMs);
 
-                    if (productId == "9MWPM2CQNLHN")
+                    if (productId == Constants.GamingRuntimeServicesProductId)
                     {
                         _grtsInstallTime = elapsedMs;
                     }
-                    else if (productId == "9MV0B5HZVK9Z")
+                    else if (productId == Constants.GamingAppProductId)
                     {
                         _garrisonInstallTime = elapsedMs;
                     }
@@ -495,9 +495,9 @@ namespace MelraVik.Helpers
                 {
                     // These HResults are also logged with the required-service status. Handling is
                     // otherwise unchanged.
-                    case unchecked((int)0x80070422):
-                    case unchecked((int)0x80073D0A):
-                    case unchecked((int)0xC0020036):
+                    case HResult.ERROR_SERVICE_DISABLED:
+                    case HResult.ERROR_INSTALL_FIREWALL_SERVICE_NOT_RUNNING:
+                    case HResult.EPT_NT_NOT_REGISTERED:
                         TelemetryManager.Instance.LogInstallEvent("ServiceDependenciesNotRunning", productToInstall.ProductId, 0, e.HResult, Win32Service.GetRequiredServiceStatus());
                         break;
                 }

@@ -139,7 +139,7 @@ namespace MelraVik.Helpers
                 }
 
                 // Overwrites any existing entry, so only one launch command is kept.
-                registryKey.SetValue("GarrisonAppInstaller", exeLoc);
+                registryKey.SetValue(Constants.InstallerName, exeLoc);
             }
         }
 
@@ -153,9 +153,9 @@ namespace MelraVik.Helpers
                 using (RegistryKey registryKey = Registry.CurrentUser.OpenSubKey(_runOnStartRegistryKeyLocation, true))
                 {
                     // DeleteValue throws when the value is missing, so presence is checked first.
-                    if (registryKey.GetValueNames().Contains("GarrisonAppInstaller"))
+                    if (registryKey.GetValueNames().Contains(Constants.InstallerName))
                     {
-                        registryKey.DeleteValue("GarrisonAppInstaller");
+                        registryKey.DeleteValue(Constants.InstallerName);
                     }
                 }
             }

@@ -28,8 +28,8 @@ namespace MelraVik.Helpers
         /// Both sources share one provider name and differ only in telemetry group. Each instance
         /// holds both of them for its whole lifetime.
         /// </summary>
-        private TelemetryEventSource _coreEventsource = new TelemetryEventSource("GarrisonAppInstaller", TelemetryGroup.WindowsCoreTelemetry);
-        private TelemetryEventSource _winExtEventsource = new TelemetryEventSource("GarrisonAppInstaller", TelemetryGroup.WinExtTelemetry);
+        private TelemetryEventSource _coreEventsource = new TelemetryEventSource(Constants.InstallerName, TelemetryGroup.WindowsCoreTelemetry);
+        private TelemetryEventSource _winExtEventsource = new TelemetryEventSource(Constants.InstallerName, TelemetryGroup.WinExtTelemetry);
 
         /// <summary>
         /// Protected, so instances come only from Instance or from a subclass.

@@ -315,7 +315,7 @@ namespace MelraVik.Pages
             }
             catch (Exception ex)
             {
-                if (!(ex is COMException) || ex.HResult != -2147467259)
+                if (!(ex is COMException) || ex.HResult != HResult.E_FAIL)
                 {
                     TelemetryManager.Instance.LogException(new ExceptionFormatter(ex, PageType.AppInstall));
                 }

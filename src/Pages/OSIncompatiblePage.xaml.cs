@@ -33,7 +33,7 @@ namespace MelraVik.Pages
         private void LearnMoreButton_Click(object sender, RoutedEventArgs e)
         {
             // Opens the link in the default browser through the shell, then the app closes.
-            Process.Start(@"https://aka.ms/WindowsReleaseHealth");
+            Process.Start(Constants.OSIncompatibleLearnMoreLink);
             TelemetryManager.Instance.LogUserAction(UserAction.LearnMoreClicked);
             _window.CloseApp(false);
         }

@@ -150,7 +150,7 @@ namespace MelraVik.Pages
 
             // When run with -osupdate, Back leads to the OS update success page instead of the
             // agreement page.
-            if (CommandLineHelper.IsArgPresent("-osupdate"))
+            if (CommandLineHelper.IsArgPresent(Constants.OsUpdateCommandLineArgIndicator))
             {
                 nextPageType = PageType.OSUpdateSuccess;
             }
