@@ -183,7 +183,7 @@ namespace MelraVik
             // never restored.
             Wow64DisableWow64FsRedirection(ref _zeroPointer);
 
-            AppDomain.CurrentDomain.UnhandledException += new UnhandledExceptionEventHandler(OnUnhandledException);
+            AppDomain.CurrentDomain.UnhandledException += OnUnhandledException;
             TaskScheduler.UnobservedTaskException += OnUnobservedTaskException;
 
             // Any pending startup registry entry is removed on every normal launch. A failure is
@@ -204,8 +204,8 @@ namespace MelraVik
                 // images and deep link values keep working.
                 foreach (var resourceKey in appResources.MergedDictionaries[0].Keys)
                 {
-                    if (((resourceKey as string)?.ToLower().Contains("image") ?? false) ||
-                        (resourceKey is string && ((string)resourceKey).ToLower().Contains("deeplink")))
+                    if (resourceKey is string key &&
+                        (key.ToLower().Contains("image") || key.ToLower().Contains("deeplink")))
                     {
                         themeResources.Add(resourceKey, appResources[resourceKey]);
                     }

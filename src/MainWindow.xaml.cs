@@ -40,9 +40,7 @@ namespace MelraVik
 
         internal Task<bool> LaunchUriAsync(Uri uri)
         {
-            var options = new LauncherOptions();
-            var task = Launcher.LaunchUriAsync(uri, options).AsTask();
-            return task;
+            return Launcher.LaunchUriAsync(uri, new LauncherOptions()).AsTask();
         }
 
         private async Task InitializeAsync()
@@ -96,7 +94,7 @@ namespace MelraVik
                 if (isInstalled)
                 {
                     // This placeholder is sent as the status if GetStatus throws.
-                    string status = $"FailedToGetStatus";
+                    string status = "FailedToGetStatus";
                     
                     try
                     {
@@ -111,7 +109,7 @@ namespace MelraVik
                 }
 
                 // Loaded must be hooked before InitializeComponent so that OnLoaded is not missed.
-                this.Loaded += new RoutedEventHandler(OnLoaded);
+                this.Loaded += OnLoaded;
 
                 this.InitializeComponent();
 
@@ -323,11 +321,11 @@ namespace MelraVik
                         // The failed page and the rejection page share one class, told apart by
                         // the flag. Likewise for the agreement page and the update success page
                         // below.
-                        destinationPage = new OSUpdateFailedPage(this, destination == PageType.OSUpdateRejection ? true : false);
+                        destinationPage = new OSUpdateFailedPage(this, destination == PageType.OSUpdateRejection);
                         break;
                     case PageType.AgreementAcceptance:
                     case PageType.OSUpdateSuccess:
-                        destinationPage = new AgreementAcceptancePage(this, destination == PageType.OSUpdateSuccess ? true : false);
+                        destinationPage = new AgreementAcceptancePage(this, destination == PageType.OSUpdateSuccess);
                         break;
                     case PageType.UserAgreement:
                         destinationPage = new UserAgreementPage(this);

@@ -132,8 +132,7 @@ namespace MelraVik.Helpers
             appInstallOptions.CompletedInstallToastNotificationMode = (AppInstallationToastNotificationMode)installOptions.CompletedInstallToastNotificationMode;
 
             // Handle volume, set to OS volume if no target volume is given
-            var targetVolume = installOptions.TargetVolume ?? PackageManagerHelper.GetOsVolume();
-            appInstallOptions.TargetVolume = targetVolume;
+            appInstallOptions.TargetVolume = installOptions.TargetVolume ?? PackageManagerHelper.GetOsVolume();
 
             // This stays null if every attempt throws.
             IReadOnlyList<AppInstallItem> installItems = null;

@@ -26,11 +26,8 @@ namespace MelraVik.Helpers
         }
 
         private static ulong GetVersionNumber() {
-            string device = AnalyticsInfo.VersionInfo.DeviceFamilyVersion;
             // DeviceFamilyVersion is already the packed 64-bit number written as a decimal string.
-            var versionNumber = ulong.Parse(device);
-
-            return versionNumber;
+            return ulong.Parse(AnalyticsInfo.VersionInfo.DeviceFamilyVersion);
         }
     }
 }

@@ -105,8 +105,7 @@ namespace MelraVik.Helpers
                         t =>
                         {
                             Exception error = t.Exception.Normalize();
-                            var timeoutError = error as TimeoutException;
-                            if (timeoutError != null)
+                            if (error is TimeoutException timeoutError)
                             {
                                 Environment.FailFast("Timed out creating AppInstallManager", timeoutError);
                             }

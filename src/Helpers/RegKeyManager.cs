@@ -46,8 +46,6 @@ namespace MelraVik.Helpers
             {
                 TelemetryManager.Instance.LogException(new ExceptionFormatter(e));
             }
-
-            return;
         }
 
         private static void AddRegistryValues(RegistryKey key, Dictionary<string, string> regValues)
@@ -89,8 +87,6 @@ namespace MelraVik.Helpers
             {
                 TelemetryManager.Instance.LogException(new ExceptionFormatter(e));
             }
-
-            return;
         }
 
         /// <summary>

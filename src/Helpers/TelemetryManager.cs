@@ -105,7 +105,6 @@ namespace MelraVik.Helpers
         {
             try
             {
-                bool checkOSUpdate = CommandLineHelper.IsArgPresent("-osupdate", null);
                 if(CheckWinExtSupport())
                 {
                     var data = new { PartA_PrivTags = TelemetryEventSource.PartA_PrivTags.ProductAndServicePerformance, PartA_PrivacyProduct = TelemetryEventSource.PartA_PrivacyProduct.Telvivia, PartA_PrivacyDataCategory = TelemetryEventSource.PartA_PrivacyDataCategory.ClientDiagnosticData, CorrelationVector, name, productId, retries, hresult, serviceDependencies };

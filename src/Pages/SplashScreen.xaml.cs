@@ -51,11 +51,11 @@ namespace MelraVik.Pages
         private void OnMediaEnded(object sender, EventArgs e)
         {
             // Log MediaFailure telemetry
-            if (e is ExceptionRoutedEventArgs)
+            if (e is ExceptionRoutedEventArgs failure)
             {
                 TelemetryManager.Instance.LogException(
                         new ExceptionFormatter(
-                            (e as ExceptionRoutedEventArgs).ErrorException, null)
+                            failure.ErrorException, null)
                );
             }
 
