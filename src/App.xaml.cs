@@ -23,7 +23,7 @@ namespace MelraVik
         /// </summary>
         private const string _singleInstanceGuid = "e34f5b96-2db3-4676-8550-658bc5c8f82e";
 
-        private readonly IntPtr _zeroPointer;
+        private readonly IntPtr _oldRedirectionValue;
 
         [DllImport("USER32.DLL", CharSet = CharSet.Unicode)]
         private static extern IntPtr FindWindow(string lpClassName, string lpWindowName);
@@ -177,11 +177,11 @@ namespace MelraVik
 
         private App()
         {
-            _zeroPointer = IntPtr.Zero;
+            _oldRedirectionValue = IntPtr.Zero;
             // This turns off WOW64 file system redirection for this thread, so a 32-bit process
-            // reaches the real System32 paths. The saved state is kept in _zeroPointer and is
+            // reaches the real System32 paths. The saved state is kept in _oldRedirectionValue and is
             // never restored.
-            Wow64DisableWow64FsRedirection(ref _zeroPointer);
+            Wow64DisableWow64FsRedirection(ref _oldRedirectionValue);
 
             AppDomain.CurrentDomain.UnhandledException += OnUnhandledException;
             TaskScheduler.UnobservedTaskException += OnUnobservedTaskException;
