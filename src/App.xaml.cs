@@ -179,8 +179,8 @@ namespace MelraVik
         {
             _oldRedirectionValue = IntPtr.Zero;
             // This turns off WOW64 file system redirection for this thread, so a 32-bit process
-            // reaches the real System32 paths. The saved state is kept in _oldRedirectionValue and is
-            // never restored.
+            // reaches the real System32 paths. The saved state is kept in _oldRedirectionValue and
+            // is never restored.
             Wow64DisableWow64FsRedirection(ref _oldRedirectionValue);
 
             AppDomain.CurrentDomain.UnhandledException += OnUnhandledException;
